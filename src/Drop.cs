@@ -30,4 +30,7 @@ public class Drop
 
     [JsonPropertyName("auto_launch_url")]
     public string? AutoLaunchUrl { get; set; }
+
+    [JsonPropertyName("image")]
+    public string? Image { get; set; }
 }
