@@ -85,6 +85,13 @@ namespace ZN_Drops_Launcher
                     errorText.Text = "Invalid URL format.";
                     return;
                 }
+                // Only http and https links are opened at the start time.
+                var launchUri = new Uri(urlBox.Text);
+                if (launchUri.Scheme != Uri.UriSchemeHttp && launchUri.Scheme != Uri.UriSchemeHttps)
+                {
+                    errorText.Text = "URL must start with http:// or https://.";
+                    return;
+                }
                 if (!string.IsNullOrWhiteSpace(imageBox.Text) && !Uri.TryCreate(imageBox.Text, UriKind.Absolute, out _))
                 {
                     errorText.Text = "Invalid image URL format.";

@@ -24,8 +24,8 @@ public class App : Application
     private readonly string _stateFile;
     private readonly string _customDropsFile;
     /// <summary>
-    /// Names of drops already opened; keyed by Name alone, so two drops sharing a name open only
-    /// once.
+    /// Keys of drops already opened (see LaunchKey); a remote drop's key is its Name alone, so
+    /// two remote drops sharing a name open only once.
     /// </summary>
     private readonly HashSet<string> _launched = new();
     private List<Drop> _customDrops = new();
@@ -117,9 +117,19 @@ public class App : Application
     {
         try
         {
-            // If the fetch throws, the catch below skips the whole pass, so custom drops are not
+            // A failed fetch must not skip the whole pass, or custom drops would not be
             // checked or launched either.
-            var remoteDrops = await FetchDropsAsync();
+            List<Drop> remoteDrops;
+            string? fetchError = null;
+            try
+            {
+                remoteDrops = await FetchDropsAsync();
+            }
+            catch (Exception ex)
+            {
+                remoteDrops = new List<Drop>();
+                fetchError = $"Error: {ex.Message}";
+            }
             var now = DateTimeOffset.UtcNow;
 
             // Remove expired custom drops
@@ -154,8 +164,8 @@ public class App : Application
                 }
                 else
                 {
-                    bool dropLaunched = _launched.Contains(drop.Name);
-                    bool nextLaunched = _launched.Contains(nextDrop.Name);
+                    bool dropLaunched = _launched.Contains(LaunchKey(drop));
+                    bool nextLaunched = _launched.Contains(LaunchKey(nextDrop));
 
                     var candidateEarlier = drop.StartDate <= nextDrop.StartDate ? drop : nextDrop;
                     var candidateLater = drop.StartDate <= nextDrop.StartDate ? nextDrop : drop;
@@ -187,13 +197,13 @@ public class App : Application
                 if (drop.IsCustom)
                 {
                     // Custom drops launch as soon as the start date arrives
-                    if (!_launched.Contains(drop.Name) && now >= drop.StartDate &&
+                    if (!_launched.Contains(LaunchKey(drop)) && now >= drop.StartDate &&
                         !string.IsNullOrWhiteSpace(drop.AutoLaunchUrl))
                     {
                         LaunchBrowser(drop.AutoLaunchUrl);
                         // Marked and saved straight after launching so a later tick or restart
                         // does not open the page again.
-                        _launched.Add(drop.Name);
+                        _launched.Add(LaunchKey(drop));
                         SaveState();
                         _window?.SetStatus("Status: Browser launched");
                     }
@@ -214,6 +224,13 @@ public class App : Application
                         _window?.SetStatus("Status: Browser launched");
                     }
                 }
+            }
+
+            // With the feed unreachable, the drop shown stays as it was and the error is shown.
+            if (fetchError != null)
+            {
+                _window?.SetStatus(fetchError);
+                return;
             }
 
             if (_window != null)
@@ -237,6 +254,13 @@ public class App : Application
         var drops = JsonSerializer.Deserialize(json, AppJsonContext.Default.ListDrop);
         return drops ?? new List<Drop>();
     }
+
+    /// <summary>
+    /// A custom drop's key adds its start time and link to its Name, so two custom drops sharing a
+    /// name (such as the default "Custom Drop") each open once.
+    /// </summary>
+    private static string LaunchKey(Drop drop) =>
+        drop.IsCustom ? $"{drop.Name} @ {drop.StartDate.UtcDateTime:O} {drop.AutoLaunchUrl}" : drop.Name;
 
     private void LaunchBrowser(string url)
     {

@@ -74,6 +74,12 @@ namespace ZN_Drops_Launcher
                 HorizontalAlignment = HorizontalAlignment.Center,
                 Margin = new Thickness(0, 4, 0, 4)
             };
+            // Each update decodes a new bitmap, so the one it replaces is disposed to free its memory.
+            _dropImage.PropertyChanged += (_, e) =>
+            {
+                if (e.Property == Image.SourceProperty)
+                    (e.OldValue as IDisposable)?.Dispose();
+            };
             // Inserted at index 1 so the image sits directly under the header. The header is the
             // only child at this point.
             root.Children.Insert(1, _dropImage);

@@ -93,6 +93,11 @@ public class LauncherTests
         await WaitFor(() => Text(window, "No upcoming drops") != null);
         Assert.Equal("[]", File.ReadAllText(customFile));
         Assert.DoesNotContain("https://example.org/ended", Opened());
+
+        File.Delete(Path.Combine(FeedFolder, "drops.json"));
+        await Fill("+ Add New Drop", "", "https://example.org/first", -0.2, 2);
+        await Fill("+ Add New Drop", "", "https://example.org/second", -0.1, 2);
+        await WaitFor(() => Opened().Contains("https://example.org/first") && Opened().Contains("https://example.org/second"));
     }
 
     [AvaloniaFact]
