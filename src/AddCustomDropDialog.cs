@@ -80,13 +80,12 @@ namespace ZN_Drops_Launcher
                     errorText.Text = "URL is required.";
                     return;
                 }
-                if (!Uri.TryCreate(urlBox.Text, UriKind.Absolute, out _))
+                if (!Uri.TryCreate(urlBox.Text, UriKind.Absolute, out var launchUri))
                 {
                     errorText.Text = "Invalid URL format.";
                     return;
                 }
                 // Only http and https links are opened at the start time.
-                var launchUri = new Uri(urlBox.Text);
                 if (launchUri.Scheme != Uri.UriSchemeHttp && launchUri.Scheme != Uri.UriSchemeHttps)
                 {
                     errorText.Text = "URL must start with http:// or https://.";
