@@ -80,12 +80,13 @@ namespace ZN_Drops_Launcher
                     errorText.Text = "URL is required.";
                     return;
                 }
-                if (!Uri.TryCreate(urlBox.Text, UriKind.Absolute, out var launchUri))
+                if (!Uri.TryCreate(urlBox.Text, UriKind.Absolute, out _))
                 {
                     errorText.Text = "Invalid URL format.";
                     return;
                 }
                 // Only http and https links are opened at the start time.
+                var launchUri = new Uri(urlBox.Text);
                 if (launchUri.Scheme != Uri.UriSchemeHttp && launchUri.Scheme != Uri.UriSchemeHttps)
                 {
                     errorText.Text = "URL must start with http:// or https://.";
