@@ -180,7 +180,7 @@ public class App : Application
                         }
                         else if (dropLaunched && !nextLaunched)
                         {
-                            nextDrop = nextDrop;
+                            // The current drop, not yet opened, stays.
                         }
                         else if (drop.StartDate < nextDrop.StartDate)
                         {
